@@ -11,12 +11,12 @@ using FENREZA.ID.Client;
 using FENREZA.Licensing.Agent.Activation;
 using FENREZA.Licensing.Agent.Middleware;
 using FENREZA.Licensing.Domain;
-using Auth0.AuthenticationApi.Models;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Rewrite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -159,9 +159,9 @@ namespace FENREZA.Licensing.Agent
                     var httpClient = httpClientFactory.CreateClient("licensing");
                     options.Backchannel = httpClient;
 
-                    // Discovery metadata comes from this fixed address regardless of auth:domain,
-                    // and is fetched through the proxied "licensing" client.
-                    var address = "https://auth.vendor.example/.well-known/openid-configuration";
+                    // Discovery metadata comes from auth:metadataAddress, by default the
+                    // provider's fixed address, and is fetched through the proxied "licensing" client.
+                    var address = Configuration.GetValue("auth:metadataAddress", "https://auth.vendor.example/.well-known/openid-configuration");
                     var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(address,
                         new OpenIdConnectConfigurationRetriever(), httpClient);
                     OpenIdConnectConfiguration oid = configurationManager.GetConfigurationAsync().Result;

@@ -4,7 +4,6 @@
  * using "/admin" when the requested path is not local to this site. Logout needs an authenticated
  * user and signs out of the provider scheme first, then of the local cookie scheme.
  */
-using Auth0.AuthenticationApi.Requests;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;

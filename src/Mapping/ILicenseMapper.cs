@@ -8,8 +8,8 @@ using FENREZA.Licensing.Domain;
 namespace FENREZA.Licensing.Agent.Mapping;
 
 /// <summary>
-/// MapLicense signals a missing license with an empty value rather than null or an exception, so
-/// callers must test for empty before using the result.
+/// MapLicense signals a missing license with null rather than an exception, so callers must test
+/// for null before using the result.
 /// </summary>
 public interface ILicenseMapper
 {
@@ -18,8 +18,8 @@ public interface ILicenseMapper
 	/// </summary>
 	/// <param name="moduleId">The id of the module to collect the license UUID for.</param>
 	/// <param name="sensitiveUser">The sensitive user object.</param>
-	/// <returns>Returns the uuid of a license that corresponds to the module. Returns an empty value if no license is found.</returns>
-	string MapLicense(int moduleId, SensitiveUser sensitiveUser);
+	/// <returns>Returns the uuid of a license that corresponds to the module. Returns null if no license is found.</returns>
+	string? MapLicense(int moduleId, SensitiveUser sensitiveUser);
 
 	/// <summary>
 	/// Returns the module ids that the user may activate.

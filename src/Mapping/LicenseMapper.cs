@@ -338,6 +338,7 @@ public class LicenseMapper : ILicenseMapper
         var licenseMappings = _map.Values.ToList();
         var json = JsonSerializer.Serialize(licenseMappings);
 
+        _fileSystem.Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         using var sw = _fileSystem.File.CreateText(_path);
 
         sw.Write(json);

@@ -24,6 +24,11 @@ public partial class StateDataProtector : IDataProtector, IDataProtectionProvide
         _innerProtector = innerProtector;
     }
 
+    public IDataProtector CreateProtector(string purpose)
+    {
+        return new StateDataProtector(_config, _callbackUri, _innerProtector.CreateProtector(purpose));
+    }
+
     public byte[] Protect(byte[] plaintext)
     {
         // OAEP padding is randomized, so this block differs on every call even for the same URI.
