@@ -27,7 +27,7 @@ public class Program
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var store = Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
-        var tokens = new TokenIssuer();
+        var tokens = new TokenIssuer(Path.Combine(Path.GetTempPath(), "fenreza-stand-in-signing-key.pem"));
         MapSignIn(app, store, tokens);
         MapIdentity(app, store, tokens);
         MapLicensing(app, store, tokens);

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the sign-in provider's signing: one RSA key made at start, which signs the access
- * and ID tokens and the stand-in's agent activation tokens, and checks bearer tokens.
+ * Stand-in for the sign-in provider's signing: one RSA key, made at the first start, which signs
+ * the access and ID tokens and the stand-in's agent activation tokens, and checks bearer tokens.
  */
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -11,15 +11,22 @@ namespace FENREZA.StandIn;
 
 public class TokenIssuer
 {
-    private readonly RSA _rsa = RSA.Create(2048);
+    private readonly RSA _rsa = RSA.Create();
 
     private readonly RsaSecurityKey _key;
 
     private readonly JwtSecurityTokenHandler _handler = new() { MapInboundClaims = false };
 
-    public TokenIssuer()
+    /// <summary>
+    /// The key is kept in keyFile, so tokens issued before a restart stay valid.
+    /// </summary>
+    public TokenIssuer(string keyFile)
     {
-        _key = new RsaSecurityKey(_rsa) { KeyId = Guid.NewGuid().ToString("N") };
+        if (File.Exists(keyFile))
+            _rsa.ImportFromPem(File.ReadAllText(keyFile));
+        else
+            File.WriteAllText(keyFile, _rsa.ExportRSAPrivateKeyPem());
+        _key = new RsaSecurityKey(_rsa) { KeyId = Convert.ToHexString(SHA256.HashData(_rsa.ExportRSAPublicKey()))[..16] };
     }
 
     public static string Issuer(HttpRequest request) => $"{request.Scheme}://{request.Host}/";
