@@ -37,6 +37,8 @@ public class Program
     private static IResult Error(int status, int code, string message) =>
         Results.Json(new { error = new { code, message } }, statusCode: status);
 
+    private static IResult AccountNotFound() => Error(404, UnknownAccount, "Unknown account.");
+
     private static void MapSignIn(WebApplication app, Store store, TokenIssuer tokens)
     {
         app.MapGet("/.well-known/openid-configuration", (HttpRequest request) =>
@@ -145,10 +147,10 @@ public class Program
                 .Select(a => a.ToAccount())));
 
         licensing.MapGet("/accounts/{accountUuid}", (string accountUuid) =>
-            store.Account(accountUuid) is { } account ? Results.Json(account.ToAccount()) : Error(404, UnknownAccount, "Unknown account."));
+            store.Account(accountUuid) is { } account ? Results.Json(account.ToAccount()) : AccountNotFound());
 
         licensing.MapGet("/accounts/{accountUuid}/admins/{userId}", (string accountUuid, string userId) =>
-            store.Account(accountUuid) is { } account ? Results.Json(account.Admins.Contains(userId)) : Error(404, UnknownAccount, "Unknown account."));
+            store.Account(accountUuid) is { } account ? Results.Json(account.Admins.Contains(userId)) : AccountNotFound());
 
         licensing.MapGet("/licenses", (HttpContext context) =>
         {
@@ -186,7 +188,7 @@ public class Program
         licensing.MapDelete("/accounts/{accountUuid}/users/{userId}", (string accountUuid, string userId) =>
         {
             if (store.Account(accountUuid) is not { } account)
-                return Error(404, UnknownAccount, "Unknown account.");
+                return AccountNotFound();
             if (account.Agents.RemoveAll(a => a.AccountUserId == userId) + account.Users.RemoveAll(u => u == userId) == 0)
                 return Error(404, UnknownAgentOrUser, "Unknown user.");
             return Results.NoContent();
@@ -195,7 +197,7 @@ public class Program
         licensing.MapPatch("/accounts/{accountUuid}/agents/{agentId}", (string accountUuid, string agentId, AgentPatch patch) =>
         {
             if (store.Account(accountUuid) is not { } account)
-                return Error(404, UnknownAccount, "Unknown account.");
+                return AccountNotFound();
             if (account.Agents.Find(a => a.AgentId == agentId) is not { } agent)
                 return Error(404, UnknownAgentOrUser, "Unknown agent.");
             agent.Name = patch.Name;
@@ -205,7 +207,7 @@ public class Program
         licensing.MapPost("/accounts/{accountUuid}/agents", (HttpContext context, string accountUuid, AgentActivationRequest request) =>
         {
             if (store.Account(accountUuid) is not { } account)
-                return Error(404, UnknownAccount, "Unknown account.");
+                return AccountNotFound();
             if (!account.Admins.Contains(Caller(context)))
                 return Error(403, NotAllowed, "Only an administrator of the account activates an agent.");
 
@@ -239,7 +241,7 @@ public class Program
         {
             account = store.Account(accountUuid);
             license = account?.Licenses.Find(l => string.Equals(l.Uuid, licenseUuid, StringComparison.OrdinalIgnoreCase));
-            return account == null ? Error(404, UnknownAccount, "Unknown account.")
+            return account == null ? AccountNotFound()
                 : license == null ? Error(404, UnknownLicense, "Unknown license.") : null;
         }
     }
