@@ -81,7 +81,8 @@ public sealed class AgentHost : IDisposable
     }
 
     /// <summary>
-    /// Maps "alice@corp" to module 1 and domain "corp" to module 2 of the seeded license.
+    /// Maps "alice@corp" to module 1 and domain "corp" to module 2 of the seeded license, which
+    /// lists module 3 as well.
     /// </summary>
     public void MapSeededLicense() =>
         Services.GetRequiredService<ILicenseMapper>().SetConfiguration(
@@ -89,7 +90,7 @@ public sealed class AgentHost : IDisposable
             new LicenseMapping
             {
                 Uuid = LicenseUuid,
-                Modules = [1, 2],
+                Modules = [1, 2, 3],
                 Users = [new UserMapping { User = "alice@corp", Modules = [1] }],
                 Domains = [new DomainMapping { Domain = "corp", Modules = [2] }],
             },

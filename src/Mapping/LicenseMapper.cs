@@ -154,8 +154,9 @@ public class LicenseMapper : ILicenseMapper
 
     /// <summary>
     /// Returns the UUID of the first license in _map that lists the module and either names the
-    /// user with that module or has a matching domain entry. A license's user entries are checked
-    /// before its domain entries. Returns null when nothing matches. DomainName must not be null.
+    /// user with that module or has a matching domain entry with that module. A license's user
+    /// entries are checked before its domain entries. Returns null when nothing matches.
+    /// DomainName must not be null.
     /// </summary>
     public string? MapLicense(int moduleId, SensitiveUser sensitiveUser)
     {
@@ -179,7 +180,7 @@ public class LicenseMapper : ILicenseMapper
 
                 foreach (var domainMapping in licenseMapping.Domains)
                 {
-                    if (DomainIsMatch(sensitiveUser.DomainName.ToLowerInvariant(), domainMapping.Domain.ToLowerInvariant()))
+                    if (DomainIsMatch(sensitiveUser.DomainName.ToLowerInvariant(), domainMapping.Domain.ToLowerInvariant()) && domainMapping.Modules.Contains(moduleId))
                     {
                         _logger.LogInformation("Domain of user '{User}' mapped to license '{Uuid}'", sensitiveUser, licenseMapping.Uuid);
 
