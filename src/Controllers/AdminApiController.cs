@@ -49,11 +49,10 @@ public class AdminApiController : BaseController
             if (string.IsNullOrWhiteSpace(name))
                 return JsonError(System.Net.HttpStatusCode.BadRequest, 25/*Bad Request*/, "Parameter 'name' missing.");
 
-            using var dh = new System.Security.Cryptography.ECDiffieHellmanCng(
-                System.Security.Cryptography.CngKey.Create(
-                    System.Security.Cryptography.CngAlgorithm.ECDiffieHellmanP521
-                )
+            using var key = System.Security.Cryptography.CngKey.Create(
+                System.Security.Cryptography.CngAlgorithm.ECDiffieHellmanP521
             );
+            using var dh = new System.Security.Cryptography.ECDiffieHellmanCng(key);
             dh.KeyDerivationFunction = System.Security.Cryptography.ECDiffieHellmanKeyDerivationFunction.Hash;
             dh.HashAlgorithm = System.Security.Cryptography.CngAlgorithm.Sha256;
 
@@ -70,7 +69,7 @@ public class AdminApiController : BaseController
 
             if (AgentActivationTokenValidator.ValidateToken(agentActivationToken, Configuration["origin:url"]))
             {
-                var peerKey = System.Security.Cryptography.CngKey.Import(agentActivationToken.PublicKey,
+                using var peerKey = System.Security.Cryptography.CngKey.Import(agentActivationToken.PublicKey,
                     System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob);
 
                 var k = dh.DeriveKeyMaterial(peerKey);
