@@ -125,8 +125,8 @@ namespace FENREZA.Licensing.Agent
             // Only the exact text "true" after trimming and lowering selects the real recorder: "
             // True " gives "true" and records users, "yes" or "1" falls to NullUserRecorder, and a
             // missing key defaults to "true".
-            string b = Configuration.GetValue<string>("features:enableActivatedUserMapping", "true").Trim().ToLowerInvariant();
-            if (b.Equals("true"))
+            string enableActivatedUserMapping = Configuration.GetValue<string>("features:enableActivatedUserMapping", "true").Trim().ToLowerInvariant();
+            if (enableActivatedUserMapping.Equals("true"))
                 services.AddSingleton<IActivatedUserRecorder, ActivatedUserRecorder>();
             else services.AddSingleton<IActivatedUserRecorder, NullUserRecorder>();
 
@@ -164,14 +164,14 @@ namespace FENREZA.Licensing.Agent
                     var address = Configuration.GetValue("auth:metadataAddress", "https://auth.vendor.example/.well-known/openid-configuration");
                     var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(address,
                         new OpenIdConnectConfigurationRetriever(), httpClient);
-                    OpenIdConnectConfiguration oid = configurationManager.GetConfigurationAsync().Result;
+                    OpenIdConnectConfiguration openIdConfiguration = configurationManager.GetConfigurationAsync().Result;
                     // The authorization endpoint from discovery is overwritten with auth:loginUrl;
                     // the handler copies this endpoint into the message's IssuerAddress, which
                     // OnRedirectToIdentityProvider then requires to be non-empty.
-                    oid.AuthorizationEndpoint = Configuration["auth:loginUrl"];
+                    openIdConfiguration.AuthorizationEndpoint = Configuration["auth:loginUrl"];
                     // Supplying a ready Configuration means the handler uses this fixed metadata
                     // instead of retrieving it from Authority itself.
-                    options.Configuration = oid;
+                    options.Configuration = openIdConfiguration;
                 });
 
             // Every default points at cookies, so an unauthenticated request is sent to /login;
@@ -244,28 +244,28 @@ namespace FENREZA.Licensing.Agent
         private void ConfigureProxy(Microsoft.Extensions.DependencyInjection.IHttpClientBuilder httpClientBuilder, Logger logger)
         {
             ICredentials? credentials;
-            string b = Configuration.GetValue<string>("proxy:policy", "wininet").Trim().ToLowerInvariant();
-            string c = Configuration.GetValue<string>("proxy:credentials:policy", "default").Trim().ToLowerInvariant();
+            string proxyPolicy = Configuration.GetValue<string>("proxy:policy", "wininet").Trim().ToLowerInvariant();
+            string credentialsPolicy = Configuration.GetValue<string>("proxy:credentials:policy", "default").Trim().ToLowerInvariant();
             // Credential policies are default, custom or none; any other value falls back to
             // default credentials with a warning.
-            if (c.Equals("default")) credentials = CredentialCache.DefaultCredentials;
-            else if (c.Equals("custom"))
+            if (credentialsPolicy.Equals("default")) credentials = CredentialCache.DefaultCredentials;
+            else if (credentialsPolicy.Equals("custom"))
             {
                 // A missing username or password is only logged; the NetworkCredential is still
                 // built from whatever values were read.
-                string un = Configuration.GetValue<string>("proxy:credentials:username", null);
-                string pw = Configuration.GetValue<string>("proxy:credentials:password", null);
-                string dm = Configuration.GetValue<string>("proxy:credentials:domain", null);
-                if (un == null)
+                string username = Configuration.GetValue<string>("proxy:credentials:username", null);
+                string password = Configuration.GetValue<string>("proxy:credentials:password", null);
+                string domain = Configuration.GetValue<string>("proxy:credentials:domain", null);
+                if (username == null)
                     logger.Error("  Username needed with custom credentials");
-                if (pw == null)
+                if (password == null)
                     logger.Error("  Password needed with custom credentials");
 
-                if (dm != null)
-                    credentials = new NetworkCredential(un, pw, dm);
-                else credentials = new NetworkCredential(un, pw);
+                if (domain != null)
+                    credentials = new NetworkCredential(username, password, domain);
+                else credentials = new NetworkCredential(username, password);
             }
-            else if (c.Equals("none")) credentials = null;
+            else if (credentialsPolicy.Equals("none")) credentials = null;
             else
             {
                 credentials = CredentialCache.DefaultCredentials;
@@ -274,7 +274,7 @@ namespace FENREZA.Licensing.Agent
 
             // Proxy policies are winhttp, wininet (the default), custom and noproxy; every branch
             // that sets a handler replaces the factory's default one.
-            if (b.Equals("winhttp"))
+            if (proxyPolicy.Equals("winhttp"))
             {
                 logger.Info("  Use WinHTTP proxy");
                 httpClientBuilder.ConfigurePrimaryHttpMessageHandler(() =>
@@ -284,7 +284,7 @@ namespace FENREZA.Licensing.Agent
                         DefaultProxyCredentials = credentials
                     });
             }
-            else if (b.Equals("wininet"))
+            else if (proxyPolicy.Equals("wininet"))
             {
                 logger.Info("  Use WinINET proxy");
                 // One system proxy object is created here and shared by every handler instance the
@@ -297,7 +297,7 @@ namespace FENREZA.Licensing.Agent
                         Proxy = proxy
                     });
             }
-            else if (b.Equals("custom"))
+            else if (proxyPolicy.Equals("custom"))
             {
                 // An unparsable address is logged and no handler is configured, so the client
                 // keeps the factory's default handler and its default proxy behaviour.
@@ -328,7 +328,7 @@ namespace FENREZA.Licensing.Agent
                         });
                 }
             }
-            else if (b.Equals("noproxy"))
+            else if (proxyPolicy.Equals("noproxy"))
             {
                 logger.Info("  Use no proxy");
                 httpClientBuilder.ConfigurePrimaryHttpMessageHandler(() =>
@@ -370,9 +370,9 @@ namespace FENREZA.Licensing.Agent
                 // The return address is RSA-encrypted and then Base64Url-encoded so the ciphertext
                 // survives as a query value; it reaches auth:logoutUrl as the uri parameter, and
                 // that URL becomes the provider's returnTo.
-                var enc = Encrypt(Encoding.UTF8.GetBytes(postLogoutUri));
-                var enc2 = Base64UrlTextEncoder.Encode(enc);
-                var finalPostLogoutUri = Configuration["auth:logoutUrl"] + "?uri=" + enc2;
+                var encryptedPostLogoutUri = Encrypt(Encoding.UTF8.GetBytes(postLogoutUri));
+                var encodedPostLogoutUri = Base64UrlTextEncoder.Encode(encryptedPostLogoutUri);
+                var finalPostLogoutUri = Configuration["auth:logoutUrl"] + "?uri=" + encodedPostLogoutUri;
 
                 logoutUri += $"&returnTo={finalPostLogoutUri}";
             }
@@ -390,7 +390,7 @@ namespace FENREZA.Licensing.Agent
         /// argument); the input must fit within what that key size allows with OAEP, or Encrypt
         /// throws.
         /// </summary>
-        private byte[] Encrypt(byte[] key)
+        private byte[] Encrypt(byte[] plaintext)
         {
             using var rsa = new RSACryptoServiceProvider();
             var url = Configuration["origin:url"];
@@ -425,9 +425,9 @@ namespace FENREZA.Licensing.Agent
             }
 
             // Only the public parts are imported, so this instance can encrypt but not decrypt.
-            var _rsaKeyInfo = new RSAParameters { Modulus = mod, Exponent = exp };
-            rsa.ImportParameters(_rsaKeyInfo);
-            return rsa.Encrypt(key, true);
+            var rsaKeyInfo = new RSAParameters { Modulus = mod, Exponent = exp };
+            rsa.ImportParameters(rsaKeyInfo);
+            return rsa.Encrypt(plaintext, true);
         }
 
         /// <summary>
@@ -458,10 +458,10 @@ namespace FENREZA.Licensing.Agent
 
             // because we are proxying, we have to override the redirect
 
-            var scp = context.Options.DataProtectionProvider;
+            var dataProtectionProvider = context.Options.DataProtectionProvider;
             // A protector with the "state" purpose from the options' data protection provider is
             // wrapped by StateDataProtector together with the agent:server callback address.
-            var dataProtector = scp.CreateProtector("state");
+            var dataProtector = dataProtectionProvider.CreateProtector("state");
 
             var baseAddress = Configuration["agent:server"];
             string redirectUri = baseAddress + "/callback";
@@ -489,15 +489,15 @@ namespace FENREZA.Licensing.Agent
             {
                 // RedirectGet puts every parameter into the query string of the authorization URL;
                 // a badly formed URL is only written to debug output and is still used.
-                string redirectUriL = message.CreateAuthenticationRequestUrl();
+                string authorizationRequestUrl = message.CreateAuthenticationRequestUrl();
 
-                if (!Uri.IsWellFormedUriString(redirectUriL, UriKind.Absolute))
+                if (!Uri.IsWellFormedUriString(authorizationRequestUrl, UriKind.Absolute))
                 {
                     Debug.WriteLine("The authorize url '{Url}' is not a well-formed URI",
-                        redirectUriL.ToLogSafeString());
+                        authorizationRequestUrl.ToLogSafeString());
                 }
 
-                context.Response.Redirect(redirectUriL);
+                context.Response.Redirect(authorizationRequestUrl);
             }
             else if (context.Options.AuthenticationMethod == OpenIdConnectRedirectBehavior.FormPost)
             {
