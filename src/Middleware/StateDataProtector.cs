@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.DataProtection;
 
 namespace FENREZA.Licensing.Agent.Middleware;
 
-public partial class StateDataProtector : IDataProtector, IDataProtectionProvider
+public class StateDataProtector : IDataProtector, IDataProtectionProvider
 {
     private readonly IConfiguration _config;
 
@@ -32,35 +32,35 @@ public partial class StateDataProtector : IDataProtector, IDataProtectionProvide
     public byte[] Protect(byte[] plaintext)
     {
         // OAEP padding is randomized, so this block differs on every call even for the same URI.
-        var ciphertextKey = Encrypt(System.Text.Encoding.UTF8.GetBytes(_callbackUri));
+        var encryptedCallbackUri = Encrypt(System.Text.Encoding.UTF8.GetBytes(_callbackUri));
         var ciphertext = _innerProtector.Protect(plaintext);
         // BitConverter writes the length in the machine's byte order, and Unprotect reads it back
         // with the same converter.
-        var bitConverter = BitConverter.GetBytes(ciphertextKey.Length);
+        var lengthPrefix = BitConverter.GetBytes(encryptedCallbackUri.Length);
         // Layout example: a 256-byte RSA block and a 100-byte inner payload give 4 + 256 + 100 =
         // 360 bytes, with the prefix holding 256.
-        var combinedCiphertext = new byte[4 + ciphertextKey.Length + ciphertext.Length];
+        var combinedCiphertext = new byte[4 + encryptedCallbackUri.Length + ciphertext.Length];
 
-        Buffer.BlockCopy(bitConverter, 0, combinedCiphertext, 0, bitConverter.Length);
-        Buffer.BlockCopy(ciphertextKey, 0, combinedCiphertext, bitConverter.Length, ciphertextKey.Length);
-        Buffer.BlockCopy(ciphertext, 0, combinedCiphertext, bitConverter.Length + ciphertextKey.Length, ciphertext.Length);
+        Buffer.BlockCopy(lengthPrefix, 0, combinedCiphertext, 0, lengthPrefix.Length);
+        Buffer.BlockCopy(encryptedCallbackUri, 0, combinedCiphertext, lengthPrefix.Length, encryptedCallbackUri.Length);
+        Buffer.BlockCopy(ciphertext, 0, combinedCiphertext, lengthPrefix.Length + encryptedCallbackUri.Length, ciphertext.Length);
 
         return combinedCiphertext;
     }
 
     public byte[] Unprotect(byte[] protectedData)
     {
-        var keyBytesLen = BitConverter.ToInt32(protectedData, 0);
+        var encryptedCallbackUriLength = BitConverter.ToInt32(protectedData, 0);
         // In the 360-byte example the prefix reads 256, so the last 360 - 4 - 256 = 100 bytes are
         // copied out and passed to the inner protector.
-        var ciphertext = new byte[protectedData.Length - 4  - keyBytesLen];
+        var ciphertext = new byte[protectedData.Length - 4  - encryptedCallbackUriLength];
 
-        Buffer.BlockCopy(protectedData, 4 + keyBytesLen, ciphertext, 0, ciphertext.Length);
+        Buffer.BlockCopy(protectedData, 4 + encryptedCallbackUriLength, ciphertext, 0, ciphertext.Length);
 
         return _innerProtector.Unprotect(ciphertext);
     }
 
-    private byte[] Encrypt(byte[] key)
+    private byte[] Encrypt(byte[] plaintext)
     {
         using var rsa = new RSACryptoServiceProvider();
         // The origin URL must equal one of the values below exactly, using a case-sensitive
@@ -101,6 +101,6 @@ public partial class StateDataProtector : IDataProtector, IDataProtectionProvide
         // Only public parameters were imported, so this instance can encrypt but not decrypt.
         // Passing true selects OAEP padding, which limits the plaintext to the key size in bytes
         // minus 42, so a longer callback URI makes this call throw.
-        return rsa.Encrypt(key, true);
+        return rsa.Encrypt(plaintext, true);
     }
 }
