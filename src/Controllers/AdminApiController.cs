@@ -63,8 +63,8 @@ public class AdminApiController : BaseController
                 Version = 1,
             };
 
-            var value = await HttpContext.GetTokenAsync("access_token");
-            var lsc = CreateLicensingServerClient(value);
+            var accessToken = await HttpContext.GetTokenAsync("access_token");
+            var lsc = CreateLicensingServerClient(accessToken);
             var agentActivationToken = await lsc.PostAgent(accountUuid, agentActivationRequest);
 
             if (AgentActivationTokenValidator.ValidateToken(agentActivationToken, Configuration["origin:url"]))
@@ -72,8 +72,8 @@ public class AdminApiController : BaseController
                 using var peerKey = System.Security.Cryptography.CngKey.Import(agentActivationToken.PublicKey,
                     System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob);
 
-                var k = dh.DeriveKeyMaterial(peerKey);
-                using var aes = new AesCrypt(k);
+                var keyMaterial = dh.DeriveKeyMaterial(peerKey);
+                using var aes = new AesCrypt(keyMaterial);
 
                 AgentCredentials agentCreds = new AgentCredentials
                 {
@@ -116,8 +116,8 @@ public class AdminApiController : BaseController
             {
                 _logger.LogInformation("/admin/api/deactivate called");
 
-                var value = await HttpContext.GetTokenAsync("access_token");
-                var lsc = CreateLicensingServerClient(value);
+                var accessToken = await HttpContext.GetTokenAsync("access_token");
+                var lsc = CreateLicensingServerClient(accessToken);
                 await lsc.DeleteUser(Controller.AccountUuid, Controller.AccountUserId);
 
                 _logger.LogInformation("Deactivation successful");
@@ -160,8 +160,8 @@ public class AdminApiController : BaseController
             if (!oldName.Equals(newName, StringComparison.Ordinal))
             {
                 AgentPatch agent = new AgentPatch { Name = settings.Name };
-                var value = await HttpContext.GetTokenAsync("access_token");
-                var lsc = CreateLicensingServerClient(value);
+                var accessToken = await HttpContext.GetTokenAsync("access_token");
+                var lsc = CreateLicensingServerClient(accessToken);
                 await lsc.PatchAgent(Controller.AccountUuid, Controller.AgentId, agent);
             }
             Controller.Settings = settings;
@@ -217,8 +217,8 @@ public class AdminApiController : BaseController
         {
             _logger.LogInformation("UserInfo called");
 
-            var value = await HttpContext.GetTokenAsync("access_token");
-            var idClient = CreateIDClient(value);
+            var accessToken = await HttpContext.GetTokenAsync("access_token");
+            var idClient = CreateIDClient(accessToken);
             var data = await idClient.GetUserProfile();
             return ObjectResult(System.Net.HttpStatusCode.OK, data);
         });
@@ -269,8 +269,8 @@ public class AdminApiController : BaseController
         {
             _logger.LogInformation("Accounts called");
 
-            var value = await HttpContext.GetTokenAsync("access_token");
-            var lsc = CreateLicensingServerClient(value);
+            var accessToken = await HttpContext.GetTokenAsync("access_token");
+            var lsc = CreateLicensingServerClient(accessToken);
             var accounts = await lsc.GetAccounts("admin", "team");
             return ObjectResult(System.Net.HttpStatusCode.OK, accounts);
         });

@@ -103,9 +103,9 @@ public class LicensingController : BaseController
             _logger.LogInformation("License requested: {LicenseUuid}", licenseUuid);
 
             var lsc = CreateLicensingServerClient(Controller.GetAccessToken());
-            var licenses = await lsc.GetLicenseAsync(Controller.AccountUuid, licenseUuid);
+            var license = await lsc.GetLicenseAsync(Controller.AccountUuid, licenseUuid);
 
-            return ObjectResult(HttpStatusCode.OK, licenses);
+            return ObjectResult(HttpStatusCode.OK, license);
         });
         return result;
     }

@@ -209,9 +209,9 @@ public class LicenseMapper : ILicenseMapper
 
         foreach (var moduleId in request.LicenseActivationRequest.Modules)
         {
-            var targetuuid = MapLicense(moduleId, user);
+            var targetUuid = MapLicense(moduleId, user);
 
-            if (!licenseUuid.ToLowerInvariant().Equals(targetuuid?.ToLowerInvariant(), StringComparison.Ordinal))
+            if (!licenseUuid.ToLowerInvariant().Equals(targetUuid?.ToLowerInvariant(), StringComparison.Ordinal))
             {
                 return false;
             }
@@ -296,15 +296,15 @@ public class LicenseMapper : ILicenseMapper
                     _mappingByUser.Add(user.User.ToLowerInvariant(), licenses);
                 }
 
-                if (!licenses.TryGetValue(licenseMapping.Uuid.ToLowerInvariant(), out var clientModules))
+                if (!licenses.TryGetValue(licenseMapping.Uuid.ToLowerInvariant(), out var modules))
                 {
-                    clientModules = [];
-                    licenses.Add(licenseMapping.Uuid.ToLowerInvariant(), clientModules);
+                    modules = [];
+                    licenses.Add(licenseMapping.Uuid.ToLowerInvariant(), modules);
                 }
 
                 foreach (var module in user.Modules)
                 {
-                    clientModules.Add(module);
+                    modules.Add(module);
                 }
             }
 
