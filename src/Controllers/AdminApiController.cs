@@ -37,7 +37,7 @@ public class AdminApiController : BaseController
     [Route("activate")]
     public async Task<IActionResult> Activate([FromBody] AgentActivationRequestLocal activationRequest)
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("Activate called");
 
@@ -99,7 +99,6 @@ public class AdminApiController : BaseController
                 return JsonError(System.Net.HttpStatusCode.UnprocessableEntity /*422*/, 422 /*422*/, errorMessage);
             }
         });
-        return result;
     }
 
 
@@ -107,7 +106,7 @@ public class AdminApiController : BaseController
     [Route("deactivate")]
     public async Task<IActionResult> Deactivate()
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             if (!await IsAuthorized(HttpContext))
                 return HttpStatusResult(System.Net.HttpStatusCode.Forbidden);
@@ -131,7 +130,6 @@ public class AdminApiController : BaseController
                 return JsonError(System.Net.HttpStatusCode.UnprocessableEntity /*422*/, 23 /*conflict*/, errorMessage);
             }
         });
-        return result;
     }
 
 
@@ -152,7 +150,7 @@ public class AdminApiController : BaseController
     [Route("configuration/settings")]
     public async Task<IActionResult> PutSettings([FromBody] AgentSettings settings)
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("PutSettings called");
             var oldName = Controller.Settings.Name;
@@ -167,7 +165,6 @@ public class AdminApiController : BaseController
             Controller.Settings = settings;
             return HttpStatusResult(System.Net.HttpStatusCode.OK);
         });
-        return result;
     }
 
 
@@ -213,7 +210,7 @@ public class AdminApiController : BaseController
     [Route("userinfo")]
     public async Task<IActionResult> UserInfo()
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("UserInfo called");
 
@@ -222,7 +219,6 @@ public class AdminApiController : BaseController
             var data = await idClient.GetUserProfile();
             return ObjectResult(System.Net.HttpStatusCode.OK, data);
         });
-        return result;
     }
 
 
@@ -230,7 +226,7 @@ public class AdminApiController : BaseController
     [Route("status")]
     public async Task<IActionResult> Status()
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("Status called");
 
@@ -257,7 +253,6 @@ public class AdminApiController : BaseController
 
             return ObjectResult(System.Net.HttpStatusCode.OK, data);
         });
-        return result;
     }
 
 
@@ -265,7 +260,7 @@ public class AdminApiController : BaseController
     [Route("accounts")]
     public async Task<IActionResult> Accounts()
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("Accounts called");
 
@@ -274,7 +269,6 @@ public class AdminApiController : BaseController
             var accounts = await lsc.GetAccounts("admin", "team");
             return ObjectResult(System.Net.HttpStatusCode.OK, accounts);
         });
-        return result;
     }
 
 
@@ -282,7 +276,7 @@ public class AdminApiController : BaseController
     [Route("licenses")]
     public async Task<IActionResult> GetLicenses()
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("GetLicenses called");
 
@@ -290,14 +284,13 @@ public class AdminApiController : BaseController
             var licenses = await lsc.GetAssignedLicensesAsync();
             return ObjectResult(System.Net.HttpStatusCode.OK, licenses);
         });
-        return result;
     }
 
     [HttpGet]
     [Route("{licenseUuid}/activated-user-count")]
     public async Task<IActionResult> GetUserCount(string licenseUuid)
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("Activated-user-count called");
 
@@ -306,7 +299,6 @@ public class AdminApiController : BaseController
 
             return ObjectResult(System.Net.HttpStatusCode.OK, licenseCount);
         });
-        return result;
     }
 
 

@@ -35,8 +35,7 @@ public class BaseController : ControllerBase
         var accessToken = await context.GetTokenAsync("access_token");
         var handler = new JwtSecurityTokenHandler();
         var jsonToken = handler.ReadJwtToken(accessToken);
-        var result = await Controller.IsAdmin(jsonToken.Subject, accessToken);
-        return result;
+        return await Controller.IsAdmin(jsonToken.Subject, accessToken);
     }
 
     protected LicensingServerClient CreateLicensingServerClient(string? accessToken)
@@ -113,8 +112,7 @@ public class BaseController : ControllerBase
     {
         try
         {
-            var result = await func();
-            return result;
+            return await func();
         }
         catch (ApiException ex)
         {

@@ -74,7 +74,7 @@ public class LicensingController : BaseController
     [Route("licenses/{licenseUuid}/activate")]
     public async Task<IActionResult> ActivateLicense([FromRoute] string licenseUuid, [FromBody] AgentLicenseActivationRequest activationRequest)
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             var adUser = activationRequest.SensitiveAdUser;
             _logger.LogInformation("License activation requested: {LicenseUuid} for {AdUser} requested available modules.", licenseUuid, adUser);
@@ -90,7 +90,6 @@ public class LicensingController : BaseController
 
             return ObjectResult(HttpStatusCode.OK, licenseToken);
         });
-        return result;
     }
 
 
@@ -98,7 +97,7 @@ public class LicensingController : BaseController
     [Route("licenses/{licenseUuid}")]
     public async Task<IActionResult> GetLicense([FromRoute] string licenseUuid)
     {
-        var result = await ExecuteWithErrorHandlingAsync(async () =>
+        return await ExecuteWithErrorHandlingAsync(async () =>
         {
             _logger.LogInformation("License requested: {LicenseUuid}", licenseUuid);
 
@@ -107,6 +106,5 @@ public class LicensingController : BaseController
 
             return ObjectResult(HttpStatusCode.OK, license);
         });
-        return result;
     }
 }

@@ -45,9 +45,7 @@ public static class HttpClientExtensions
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             requestMessage.Content = content;
 
-            var response = await httpClient.SendAsync(requestMessage);
-
-            return response;
+            return await httpClient.SendAsync(requestMessage);
         }
         finally
         {
@@ -75,9 +73,7 @@ public static class HttpClientExtensions
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             requestMessage.Content = content;
 
-            var response = await httpClient.SendAsync(requestMessage);
-
-            return response;
+            return await httpClient.SendAsync(requestMessage);
         }
         finally
         {
@@ -92,8 +88,6 @@ public static class HttpClientExtensions
     public static async Task<T?> ReadAsJsonAsync<T>(this HttpContent content)
     {
         var json = await content.ReadAsStringAsync();
-        var obj = JsonSerializer.Deserialize<T>(json);
-
-        return obj;
+        return JsonSerializer.Deserialize<T>(json);
     }
 }
