@@ -39,7 +39,7 @@ public class StateDataProtector : IDataProtector, IDataProtectionProvider
         var lengthPrefix = BitConverter.GetBytes(encryptedCallbackUri.Length);
         // Layout example: a 256-byte RSA block and a 100-byte inner payload give 4 + 256 + 100 =
         // 360 bytes, with the prefix holding 256.
-        var combinedCiphertext = new byte[4 + encryptedCallbackUri.Length + ciphertext.Length];
+        var combinedCiphertext = new byte[lengthPrefix.Length + encryptedCallbackUri.Length + ciphertext.Length];
 
         Buffer.BlockCopy(lengthPrefix, 0, combinedCiphertext, 0, lengthPrefix.Length);
         Buffer.BlockCopy(encryptedCallbackUri, 0, combinedCiphertext, lengthPrefix.Length, encryptedCallbackUri.Length);
